@@ -30,6 +30,15 @@ namespace SpExec.SE64Mailer
             remove { sessionClosed -= value; }
         }
 
+        /// <summary>
+        /// The controller is published for as long as the helper runs, so its remoting lease never
+        /// expires.
+        /// </summary>
+        public override object InitializeLifetimeService()
+        {
+            return null;
+        }
+
         #region public methods
 
         public Redemption64Controller()
