@@ -106,8 +106,8 @@ namespace SpExec.SE64Mailer
                     throw new Exception("SendMail(): Could not access messages of Outbox.");
                 }
 
-                // The mail object is passed as the item type argument of Add.
-                newMessage = messagesInOutboxFolder.Add(mail);
+                // Add without an item type makes a plain mail message.
+                newMessage = messagesInOutboxFolder.Add(System.Reflection.Missing.Value);
                 if (newMessage == null)
                 {
                     throw new Exception("SendMail(): Could not create message.");

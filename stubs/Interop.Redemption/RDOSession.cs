@@ -138,10 +138,16 @@ namespace Interop.Redemption
         }
 
         /// <summary>
-        /// Makes a new message of this folder that has no file until it is sent.
+        /// Makes a new message of this folder that has no file until it is sent; Type is left out
+        /// or names the IPM.Note message class.
         /// </summary>
         public RDOMail Add(object Type)
         {
+            if (!(Type is System.Reflection.Missing) && !"IPM.Note".Equals(Type))
+            {
+                throw new COMException("Add(): Type is not a message class of this store: " + Type);
+            }
+
             return new RDOMail(_folder.Profile, null);
         }
 
