@@ -54,9 +54,8 @@ namespace SpExec.SE64Mailer
         {
             Trace.LogEnter("RedemptionController", "LogOn");
 
-            // The parent window handle is accepted but not passed on; the dialog, if shown, gets
-            // no owner from this call.
-            _session.Logon(profileName, password, showDialog, System.Reflection.Missing.Value, 0, System.Reflection.Missing.Value);
+            // The parent window handle is passed on as the owner of the dialog, if shown.
+            _session.Logon(profileName, password, showDialog, System.Reflection.Missing.Value, parentWindowHandle, System.Reflection.Missing.Value);
         }
 
         public void LogOff()
@@ -71,9 +70,12 @@ namespace SpExec.SE64Mailer
 
             if (sessionClosed != null)
             {
-                // BeginInvoke on a multicast delegate only works with a single subscriber; with
-                // two or more handlers attached it throws.
-                sessionClosed.BeginInvoke(null, null);
+                // BeginInvoke only works on a delegate with a single target, so each handler is
+                // started on its own.
+                foreach (Action handler in sessionClosed.GetInvocationList())
+                {
+                    handler.BeginInvoke(null, null);
+                }
             }
         }
 
@@ -221,10 +223,6 @@ namespace SpExec.SE64Mailer
                 }
 
                 message.Delete(false);
-
-                // Set to null after Delete so the finally block does not try to release the
-                // deleted message again.
-                message = null;
             }
             finally
             {
