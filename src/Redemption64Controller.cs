@@ -130,29 +130,29 @@ namespace SpExec.SE64Mailer
                 {
                     foreach (string recipient in recipients)
                     {
-                        string EMailAddress = "";
+                        string eMailAddress = "";
 
-                        EMailAddress = AddAddressPrefix(recipient, addressPrefix);
+                        eMailAddress = AddAddressPrefix(recipient, addressPrefix);
                         // The recipient is created from the unprefixed address and then renamed to
                         // the prefixed one, so resolution runs against the prefixed display name.
-                        Rdo.RDORecipient recordReceipient = messageRecipients.Add(recipient);
-                        recordReceipient.Name = EMailAddress;
+                        Rdo.RDORecipient messageRecipient = messageRecipients.Add(recipient);
+                        messageRecipient.Name = eMailAddress;
                         // recipientType: 0 - TO, 1 - CC, 2 - BCC; recipient Type: 1 - TO, 2 - CC, 3 - BCC
-                        recordReceipient.Type = recipientType == 0 ? 1 : recipientType == 1 ? 2 : 3;
+                        messageRecipient.Type = recipientType == 0 ? 1 : recipientType == 1 ? 2 : 3;
                         string type = recipientType == 0 ? "TO" : recipientType == 1 ? "CC" : "BCC";
                         // This null check comes after Name and Type were already set, so a null
                         // recipient fails earlier with a null reference instead of this message.
-                        bool create = recordReceipient == null;
+                        bool createFailed = messageRecipient == null;
 
                         // Any recipient that does not resolve aborts the whole send; the
                         // half-built message is released but not deleted, so it can stay in the
                         // Outbox.
-                        if (create || !recordReceipient.Resolve(null, null))
+                        if (createFailed || !messageRecipient.Resolve(null, null))
                         {
-                            throw new Exception("SendMail(): Could not " + (create ? "create " : "resolve ") + "" + type + "-recipient.");
+                            throw new Exception("SendMail(): Could not " + (createFailed ? "create " : "resolve ") + "" + type + "-recipient.");
                         }
                         
-                        ReleaseComObject(recordReceipient);
+                        ReleaseComObject(messageRecipient);
                     }
 
                     ++recipientType;
@@ -487,14 +487,14 @@ namespace SpExec.SE64Mailer
                         string rdoEmailAddress = entry.Address;
                         string rdoName = entry.Name;
 
-                        foreach (string t in toList)
+                        foreach (string to in toList)
                         {
                             // Matching is exact and case-sensitive on either display name or
                             // address; "anna" does not match an entry named "Anna".
-                            if ((t == rdoName) || (t == rdoEmailAddress))
+                            if ((to == rdoName) || (to == rdoEmailAddress))
                             {
                                 toAddresses.Add(rdoEmailAddress);
-                                recipientProcessed.Add(t);
+                                recipientProcessed.Add(to);
                             }
                         }
 
@@ -1003,19 +1003,19 @@ namespace SpExec.SE64Mailer
             return sRet;
         }
 
-        private string AddAddressPrefix(string sEMailAdress, string sAddressPrefix)
+        private string AddAddressPrefix(string sEMailAddress, string sAddressPrefix)
         {
-            Trace.LogEnter("Redemption64Controller", "AddAddressPrefix", "{0}, {1}", sEMailAdress, sAddressPrefix);
+            Trace.LogEnter("Redemption64Controller", "AddAddressPrefix", "{0}, {1}", sEMailAddress, sAddressPrefix);
 
             // An empty prefix leaves the address untouched, including any prefix it already has; a
             // null prefix throws here.
-            if (sAddressPrefix.Length <= 0) return sEMailAdress;
+            if (sAddressPrefix.Length <= 0) return sEMailAddress;
 
             string sReturn = "";
             string sPrefix = "";
 
             // Remove existing prefix
-            sReturn = RemoveAddressPrefix(sEMailAdress);
+            sReturn = RemoveAddressPrefix(sEMailAddress);
 
             // Append colon at the end of sPrefix if not existing
             sPrefix = sAddressPrefix;
