@@ -130,9 +130,7 @@ namespace SpExec.SE64Mailer
                 {
                     foreach (string recipient in recipients)
                     {
-                        string eMailAddress = "";
-
-                        eMailAddress = AddAddressPrefix(recipient, addressPrefix);
+                        string eMailAddress = AddAddressPrefix(recipient, addressPrefix);
                         // The recipient is created from the unprefixed address and then renamed to
                         // the prefixed one, so resolution runs against the prefixed display name.
                         Rdo.RDORecipient messageRecipient = messageRecipients.Add(recipient);
@@ -149,7 +147,7 @@ namespace SpExec.SE64Mailer
                         // Outbox.
                         if (createFailed || !messageRecipient.Resolve(null, null))
                         {
-                            throw new Exception("SendMail(): Could not " + (createFailed ? "create " : "resolve ") + "" + type + "-recipient.");
+                            throw new Exception("SendMail(): Could not " + (createFailed ? "create " : "resolve ") + type + "-recipient.");
                         }
                         
                         ReleaseComObject(messageRecipient);
@@ -309,7 +307,7 @@ namespace SpExec.SE64Mailer
                                 }
                             }
                         }
-                        catch (Exception ex)
+                        catch (Exception)
                         {
                             // A failure on one attachment is logged and the loop carries on with
                             // the next, so one bad attachment does not stop the rest from being
@@ -950,7 +948,7 @@ namespace SpExec.SE64Mailer
                                 Trace.LogWarning("ReceiveMail: Could not determine attachment name.");
                             }
                         }
-                        catch (Exception ex)
+                        catch (Exception)
                         {
                             Trace.LogWarning("ReceiveMail: Could not determine attachment name.");
                         }
@@ -978,9 +976,7 @@ namespace SpExec.SE64Mailer
             if (sEMailAddress.Length <= 0) return sEMailAddress;
 
             string sRet = "";
-            int iPos = 0;
-
-            iPos = sEMailAddress.IndexOf(":", 0);
+            int iPos = sEMailAddress.IndexOf(":", 0);
 
             // A colon as the last character, as in "fax:", is rejected because nothing follows the
             // prefix; with no colon IndexOf gives -1 and this check passes.
